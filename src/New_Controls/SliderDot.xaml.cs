@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using Article = Drasavex.Classes.JSONLib.ArticlesList;
 
 namespace Drasavex.New_Controls
 {
