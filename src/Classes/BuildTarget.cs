@@ -9,7 +9,7 @@ namespace Drasavex.Classes
 
         public static bool IsLive => Target == GameEnvironment.Live;
 
-        // Shown behind the game's name, e.g. "Legends Dev"
+        // Shown behind the game's name on a dev build
         public static string Label => IsLive ? "" : " Dev";
 
         // api types the launcher API answers for this target

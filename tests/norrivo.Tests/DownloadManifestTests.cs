@@ -55,7 +55,7 @@ namespace norrivo.Tests
             GameFolder.Remove("downloaded_files.db");
             try
             {
-                AddRow(@"C:\Games\GF\\data\a.pak");
+                AddRow(@"C:\Games\Game\\data\a.pak");
                 ForgetMigrationOfThisProcess();
                 using (var db = DownloadManifest.GetDatabase())
                 {
@@ -63,7 +63,7 @@ namespace norrivo.Tests
                     Assert.Equal(1, db.GetCollection("manifest").Count());
                 }
 
-                AddRow(@"C:\Games\GF\\data\b.pak");
+                AddRow(@"C:\Games\Game\\data\b.pak");
                 ForgetMigrationOfThisProcess();
                 using (var db = DownloadManifest.GetDatabase())
                     Assert.Null(DownloadManifest.GetEntry(db, "data/b.pak"));

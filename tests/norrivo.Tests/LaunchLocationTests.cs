@@ -22,10 +22,10 @@ namespace norrivo.Tests
         }
 
         [Theory]
-        [InlineData("Temp1_GF Legends.zip")]
+        [InlineData("Temp1_Game.zip")]
         [InlineData("7zO4A2B")]
         [InlineData("Rar$EXa1234")]
-        [InlineData("GF Legends.7z")]
+        [InlineData("Game.7z")]
         public void ArchiveToolFoldersAreReported(string folder)
         {
             string exe = Path.Combine(Path.GetTempPath(), "games", folder, "norrivo.exe");
@@ -35,7 +35,7 @@ namespace norrivo.Tests
         [Fact]
         public void AnOrdinaryFolderGivesNoReason()
         {
-            Assert.Null(LaunchLocation.ArchiveReason(Path.Combine(Path.GetTempPath(), "Games", "GF Legends", "norrivo.exe"), new[] { Root }));
+            Assert.Null(LaunchLocation.ArchiveReason(Path.Combine(Path.GetTempPath(), "Games", "Game", "norrivo.exe"), new[] { Root }));
             Assert.Null(LaunchLocation.ArchiveReason("", new[] { Root }));
         }
     }
