@@ -512,7 +512,6 @@ public partial class LauncherWindow : Window
                     List<string> superseded = new List<string>(Directory.GetFiles(folder, Path.GetFileName(currentExe) + "*.old"));
                     superseded.Add(Path.Combine(folder, "UpdaterHelper.exe"));
                     superseded.Add(Path.Combine(folder, "UpdaterHelper.exe.download"));
-                    superseded.Add(Path.Combine(folder, "launcher_selfupdate.txt"));
                     if (attempt == 0)
                     {
                         // A leftover download of an earlier swap, only on the first pass.
@@ -826,7 +825,16 @@ public partial class LauncherWindow : Window
         if (MessageBox.Show("Remove the saved account \"" + login + "\"?", "Accounts",
             MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
         {
-            AccountStore.Remove(login);
+            try
+            {
+                AccountStore.Remove(login);
+            }
+            catch (Exception ex)
+            {
+                // The saved accounts file could not be read, so it is left as it is.
+                MessageBox.Show("The saved accounts could not be read: " + ex.Message, "Accounts",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             RefreshAccounts();
         }
     }
@@ -910,8 +918,13 @@ public partial class LauncherWindow : Window
             await downloader.CreateDownloadList();
             await downloader.DownloadUpdatesAsync();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // a failed update starts no pending login on incomplete files
+            LogError("Update failed", ex);
+            DL_TextPlaceholder.Text = "The update failed (" + RootMessage(ex) + ").";
+            _pendingLaunchArgs = null;
+            _pendingLaunchLogin = null;
             OnDownloadsFinished();
         }
     }

@@ -596,9 +596,6 @@ namespace Drasavex.Classes
 
             int completedFiles = 0;
 
-            // track download context (WebClient + start time) per file - no progress polling needed
-            List<Tuple<WebClient, Stopwatch>> downloadContexts = new List<Tuple<WebClient, Stopwatch>>();
-
             // one write connection for the whole session, download completions arrive from several
             // threads and each one would otherwise open its own
             LiteDB.LiteDatabase sessionDb = DownloadManifest.GetDatabase();
@@ -612,7 +609,7 @@ namespace Drasavex.Classes
             async Task OnAllDownloadsComplete()
             {
                 closeSessionDb();
-                await FinalizeDownloadAsync();
+                if (!cancelled) await FinalizeDownloadAsync();
             }
 
             // Package files through their zips when the server has them and they save enough.
@@ -650,6 +647,7 @@ namespace Drasavex.Classes
                     var hash = DownloadData.HashList[i];
 
                     await semaphore.WaitAsync();
+                    if (cancelled) break;
 
                     var tcs = new TaskCompletionSource<bool>();
 
@@ -1164,7 +1162,11 @@ namespace Drasavex.Classes
         {
             launcherWindow.Dispatcher.Invoke(new Action(() =>
             {
-                client.CancelAsync();
+                cancelled = true;
+                lock (downloadContexts)
+                {
+                    foreach (var context in downloadContexts.ToArray()) context.Item1.CancelAsync();
+                }
                 launcherWindow.GridDLSize.Visibility = Visibility.Collapsed;
                 launcherWindow.SPDLPlaceholder.Visibility = Visibility.Visible;
                 launcherWindow.GridDLName.Visibility = Visibility.Collapsed;
@@ -1174,7 +1176,12 @@ namespace Drasavex.Classes
                 launcherWindow.DownloadBar1.Value = 0;
                 launcherWindow.DownloadBar2.Value = 0;
                 IsCancelRequested = false;
-                launcherWindow.StartButton.IsEnabled = true;
+                // the files are incomplete: Update, not Play, until they are downloaded
+                launcherWindow.StartButton.IsEnabled = false;
+                launcherWindow.StartButton.Visibility = Visibility.Hidden;
+                launcherWindow.UpdateButton.IsEnabled = true;
+                launcherWindow.UpdateButton.Visibility = Visibility.Visible;
+                LauncherWindow.lastCheckedForUpdates = 0;
                 launcherWindow.Play_Main.IsEnabled = true;
                 launcherWindow.Play_Test.IsEnabled = true;
             }));
@@ -1443,7 +1450,10 @@ namespace Drasavex.Classes
 
         #region Data
         private LauncherWindow launcherWindow;
-        private WebClient client = new WebClient();
+        // track download context (WebClient + start time) per file - no progress polling needed; a cancel stops these
+        private readonly List<Tuple<WebClient, Stopwatch>> downloadContexts = new List<Tuple<WebClient, Stopwatch>>();
+        // set by a cancel: no further download starts and the update is not finalized
+        private volatile bool cancelled = false;
         private DateTime WstartTime;
         private Stopwatch SWSpeed = new Stopwatch();
         #endregion

@@ -15,7 +15,7 @@ namespace Drasavex.Classes
 
         public static string api_type_key = BuildTarget.FileListApiType;
 
-        // When the configured endpoint fails over https, switch it to http and retry once.
+        // When the configured endpoint fails over https, retry it once, still over https.
         // All other endpoints keep a hard failure instead.
         private static async Task<HttpResponseMessage> PostApi(string url, Dictionary<string, string> values)
         {
@@ -30,11 +30,10 @@ namespace Drasavex.Classes
             {
             }
 
-            LauncherAPIUrl = "http://" + url.Substring("https://".Length);
-            Console.WriteLine("API https failed, falling back to " + LauncherAPIUrl);
+            Console.WriteLine("API https failed, retrying " + url);
 
             using (var content = new FormUrlEncodedContent(values))
-                return await _httpClient.PostAsync(LauncherAPIUrl, content);
+                return await _httpClient.PostAsync(url, content);
         }
 
         public static async Task<string> GetArticlesListJson()

@@ -57,7 +57,9 @@ namespace Drasavex.Classes
             }
         }
 
-        public static List<SavedAccount> Load()
+        // A list that is changed and saved back must come from a file that was read, so
+        // AddOrUpdate and Remove get the error instead of an empty list to save over it.
+        public static List<SavedAccount> Load(bool throwOnError = false)
         {
             try
             {
@@ -72,7 +74,7 @@ namespace Drasavex.Classes
                 var json = File.ReadAllText(StorePath);
                 return JsonConvert.DeserializeObject<List<SavedAccount>>(json) ?? new List<SavedAccount>();
             }
-            catch
+            catch when (!throwOnError)
             {
                 return new List<SavedAccount>();
             }
@@ -86,7 +88,7 @@ namespace Drasavex.Classes
 
         public static List<SavedAccount> AddOrUpdate(string login, string password)
         {
-            var all = Load();
+            var all = Load(true);
             all.RemoveAll(a => string.Equals(a.Login, login, StringComparison.OrdinalIgnoreCase));
             all.Add(new SavedAccount
             {
@@ -100,7 +102,7 @@ namespace Drasavex.Classes
 
         public static List<SavedAccount> Remove(string login)
         {
-            var all = Load();
+            var all = Load(true);
             all.RemoveAll(a => string.Equals(a.Login, login, StringComparison.OrdinalIgnoreCase));
             Save(all);
             return all;

@@ -31,7 +31,17 @@ namespace Drasavex.New_Controls
                 return;
             }
             // Existing logins are updated, so adding a known account replaces its password.
-            AccountStore.AddOrUpdate(login, password);
+            // A saved accounts file that can't be read is left as it is.
+            try
+            {
+                AccountStore.AddOrUpdate(login, password);
+            }
+            catch (Exception ex)
+            {
+                ErrorText.Text = "The saved accounts could not be read: " + ex.Message;
+                ErrorText.Visibility = Visibility.Visible;
+                return;
+            }
             SavedLogin = login;
             DialogResult = true;
         }

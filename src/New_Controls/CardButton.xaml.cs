@@ -550,7 +550,9 @@ namespace Drasavex.New_Controls
 
         private void SetupHoverAnimations()
         {
-            // Mouse events
+            // Mouse events; Loaded runs again after each reload, so earlier handlers are taken off first
+            this.MouseEnter -= CardButton_MouseEnter;
+            this.MouseLeave -= CardButton_MouseLeave;
             this.MouseEnter += CardButton_MouseEnter;
             this.MouseLeave += CardButton_MouseLeave;
         }
@@ -651,7 +653,7 @@ namespace Drasavex.New_Controls
                 return;
 
             var storyboard = new Storyboard();
-            storyboard.FillBehavior = FillBehavior.Stop;
+            storyboard.FillBehavior = FillBehavior.HoldEnd; // the hover colours stay until the leave animation replaces them
 
             var colorAnimation1 = new ColorAnimation
             {

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Drasavex.Classes;
 using Xunit;
@@ -27,6 +28,27 @@ namespace norrivo.Tests
                 AccountStore.Remove(login);
             }
             Assert.DoesNotContain(AccountStore.Load(), a => string.Equals(a.Login, login, StringComparison.OrdinalIgnoreCase));
+        }
+
+        [Fact]
+        public void AnUnreadableAccountsFileIsNeverSavedOver()
+        {
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GF", "accounts.json");
+            string kept = File.Exists(path) ? File.ReadAllText(path) : null;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            string broken = "[{\"Login\":\"hero\",";
+            File.WriteAllText(path, broken);
+            try
+            {
+                Assert.Empty(AccountStore.Load());
+                Assert.ThrowsAny<Exception>(() => AccountStore.AddOrUpdate("other", "secret"));
+                Assert.ThrowsAny<Exception>(() => AccountStore.Remove("hero"));
+                Assert.Equal(broken, File.ReadAllText(path));
+            }
+            finally
+            {
+                if (kept == null) File.Delete(path); else File.WriteAllText(path, kept);
+            }
         }
 
         [Theory]

@@ -86,14 +86,13 @@ namespace norrivo.Tests
         }
 
         [Fact]
-        public async Task AnHttpsEndpointThatFailsFallsBackToHttpOnce()
+        public async Task AnHttpsEndpointThatFailsIsNeverDowngradedToHttp()
         {
             JSONLib.LauncherAPIUrl = "https://" + _address;
 
-            var status = JSONLib.ServerStatus.FromJson(await JSONLib.GetServerLiveStatus());
-
-            Assert.True(status.Online);
-            Assert.Equal("http://" + _address, JSONLib.LauncherAPIUrl);
+            await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(JSONLib.GetFilesListJson);
+            Assert.Equal("", await JSONLib.GetServerLiveStatus());
+            Assert.Equal("https://" + _address, JSONLib.LauncherAPIUrl);
         }
 
         [Fact]
