@@ -176,38 +176,38 @@ namespace Drasavex.Classes
             return localFilePath.Substring(0, localFilePath.Length - 4);
         }
 
-        private static bool IsFileCorrupt(LiteDB.LiteDatabase db, string _localFilePath, string _rHash)
+        private static bool IsFileCorrupt(LiteDB.LiteDatabase db, string localFilePath, string serverHash)
         {
-            string fpLower = _localFilePath.ToLower();
+            string lowerPath = localFilePath.ToLower();
 
-            if (IsKeepIfPresent(fpLower))
+            if (IsKeepIfPresent(lowerPath))
             {
-                return !File.Exists(InstalledLocalPath(_localFilePath));
+                return !File.Exists(InstalledLocalPath(localFilePath));
             }
 
-            string localFilePath = fpLower.EndsWith(".zip") ? _localFilePath.Substring(0, _localFilePath.Length - 4) : _localFilePath;
+            string installedPath = lowerPath.EndsWith(".zip") ? localFilePath.Substring(0, localFilePath.Length - 4) : localFilePath;
 
-            if (!File.Exists(localFilePath))
+            if (!File.Exists(installedPath))
                 return true;
 
-            DownloadManifest.Entry cachedEntry = DownloadManifest.GetEntry(db, _localFilePath);
+            DownloadManifest.Entry cachedEntry = DownloadManifest.GetEntry(db, localFilePath);
 
-            string localMD5 = GetFileHash(localFilePath);
+            string localMD5 = GetFileHash(installedPath);
 
-            if (!string.IsNullOrEmpty(_rHash) && localMD5 == _rHash)
+            if (!string.IsNullOrEmpty(serverHash) && localMD5 == serverHash)
             {
                 if (cachedEntry == null || cachedEntry.LocalHash != localMD5)
                 {
-                    DownloadManifest.UpdateEntry(db, _localFilePath,
+                    DownloadManifest.UpdateEntry(db, localFilePath,
                         cachedEntry?.FileSize ?? 0,
                         cachedEntry?.ModifiedTime ?? 0,
-                        _rHash, localMD5);
+                        serverHash, localMD5);
                 }
                 return false;
             }
 
             if (cachedEntry != null
-                && (string.IsNullOrEmpty(_rHash) || cachedEntry.Hash == _rHash)
+                && (string.IsNullOrEmpty(serverHash) || cachedEntry.Hash == serverHash)
                 && !string.IsNullOrEmpty(cachedEntry.LocalHash)
                 && cachedEntry.LocalHash == localMD5)
             {
@@ -215,7 +215,7 @@ namespace Drasavex.Classes
             }
 
             if (cachedEntry != null)
-                DownloadManifest.DeleteEntry(db, _localFilePath);
+                DownloadManifest.DeleteEntry(db, localFilePath);
 
             return true;
         }
@@ -590,8 +590,7 @@ namespace Drasavex.Classes
             }));
 
             // Limit concurrent downloads to avoid crashes/socket exhaustion
-            int maxConcurrent = MAX_THREADS;
-            SemaphoreSlim semaphore = new SemaphoreSlim(maxConcurrent);
+            SemaphoreSlim semaphore = new SemaphoreSlim(MAX_THREADS);
             List<Task> tasks = new List<Task>();
 
             int completedFiles = 0;
@@ -703,24 +702,23 @@ namespace Drasavex.Classes
                             else if (!e.Cancelled)
                             {
                                 // update actual file size - it may differ slightly from the reported size
-                                string localFilePath = localPath;
-                                FileInfo info = new FileInfo(localFilePath);
+                                FileInfo info = new FileInfo(localPath);
                                 Interlocked.Add(ref totalDownloadedBytesAcrossFiles, info.Length - delta);
                                 // a zip is checked by the hash of its first entry, any other file by its own bytes
-                                bool isZip = localFilePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
-                                string zipHash = isZip ? GetZipEntryHash(localFilePath) : GetFileHash(localFilePath);
+                                bool isZip = localPath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
+                                string receivedHash = isZip ? GetZipEntryHash(localPath) : GetFileHash(localPath);
 
                                 // verify before the hash is recorded
-                                if (!string.IsNullOrEmpty(hash.Value) && zipHash != hash.Value)
+                                if (!string.IsNullOrEmpty(hash.Value) && receivedHash != hash.Value)
                                 {
                                     LauncherWindow.LogInfo(string.Format("Download damaged (md5 {0}, expected {1}, {2} bytes): {3}",
-                                        zipHash, hash.Value, info.Length, localFilePath));
+                                        receivedHash, hash.Value, info.Length, localPath));
                                     Interlocked.Increment(ref failedFiles);
-                                    try { File.Delete(localFilePath); } catch { }
+                                    try { File.Delete(localPath); } catch { }
                                     DownloadManifest.DeleteEntry(sessionDb, localPath);
                                     return;
                                 }
-                                string updatedLocalHash = isZip ? null : zipHash;
+                                string updatedLocalHash = isZip ? null : receivedHash;
 
                                 DownloadManifest.UpdateEntry(sessionDb,
                                     localPath,
@@ -1151,7 +1149,7 @@ namespace Drasavex.Classes
                 launcherWindow.StartButton.Visibility = Visibility.Visible;
                 launcherWindow.UpdateButton.IsEnabled = false;
                 launcherWindow.UpdateButton.Visibility = Visibility.Hidden;
-                LauncherWindow.lastCheckedForUpdates = (long)new DateTimeOffset(DateTime.UtcNow).ToUnixTimeMilliseconds() + 600000L;
+                LauncherWindow.lastCheckedForUpdates = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeMilliseconds() + 600000L;
                 // first launch only: ask which text language the game should use, before the first start
                 launcherWindow.AskGameLanguageIfNeeded();
                 launcherWindow.OnDownloadsFinished();

@@ -110,8 +110,6 @@ namespace Drasavex.Classes
             IList<Candidate> files, DiskIndex disk, Options o)
         {
             var timer = System.Diagnostics.Stopwatch.StartNew();
-            DiskIndex idx = disk;
-
             // Rows are read as raw documents so that columns missing from
             // older rows simply default.
             var manifestCol = db.GetCollection<DownloadManifest.Entry>("manifest");
@@ -134,7 +132,7 @@ namespace Drasavex.Classes
             var pending = new System.Collections.Generic.List<int>();
             for (int i = 0; i < total; i++)
             {
-                Verdict v = Evaluate(files[i], manifest, manifestCol, idx, o, false, out ops[i]);
+                Verdict v = Evaluate(files[i], manifest, manifestCol, disk, o, false, out ops[i]);
                 if (v == Verdict.NeedsHash) pending.Add(i); else different[i] = v == Verdict.Different;
             }
 
@@ -240,14 +238,14 @@ namespace Drasavex.Classes
 
                 // Stamp missing (a manifest row from before LocalSize/Ticks): one
                 // content hash, stamped after.
-                bool stampLineage = entry.LocalSize > 0;
+                bool hasStamp = entry.LocalSize > 0;
 
                 // No stamp and not a DLL/EXE: trust the prior copy and stamp it.
-                string legacyExt = localDecompressed.ToLowerInvariant();
-                bool executable = legacyExt.EndsWith(".dll") || legacyExt.EndsWith(".exe");
+                string lowerDecompressed = localDecompressed.ToLowerInvariant();
+                bool executable = lowerDecompressed.EndsWith(".dll") || lowerDecompressed.EndsWith(".exe");
                 bool patchHashOwnsThis = !key.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
 
-                if (!stampLineage && !executable)
+                if (!hasStamp && !executable)
                 {
                     op = new Op { Upsert = Stamped(Copy(entry, entry.LocalHash), stat) };
                     return Verdict.Same;
