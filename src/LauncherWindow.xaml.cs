@@ -30,7 +30,7 @@ public partial class LauncherWindow : Window
 {
     public static readonly double[] UI_SCALE_STEPS = { 0.6, 0.7, 0.8, 0.9, 1.0, 1.1, 1.25 };
 
-    private static string FORCE_DELETE_CHECK_URL = AppDomain.CurrentDomain.BaseDirectory + "/extra.json";
+    private static string FORCE_DELETE_CHECK_PATH = AppDomain.CurrentDomain.BaseDirectory + "/extra.json";
 
     private static bool debug = false;
     public const bool ENABLE_TRAY_MINIMIZE = false;
@@ -176,27 +176,27 @@ public partial class LauncherWindow : Window
         base.OnClosing(e);
     }
 
-    private static System.IntPtr WindowProc(System.IntPtr hwnd, int msg, System.IntPtr wParam, System.IntPtr lParam, ref bool handled)
+    private static IntPtr WindowProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
         if (msg == 0x24) // WM_GETMINMAXINFO (36)
         {
             WmGetMinMaxInfo(hwnd, lParam);
             handled = true;
         }
-        return System.IntPtr.Zero;
+        return IntPtr.Zero;
     }
-    private static void WmGetMinMaxInfo(System.IntPtr hwnd, System.IntPtr lParam)
+    private static void WmGetMinMaxInfo(IntPtr hwnd, IntPtr lParam)
     {
-        LauncherWindow.MINMAXINFO minmaxinfo = (LauncherWindow.MINMAXINFO)Marshal.PtrToStructure(lParam, typeof(LauncherWindow.MINMAXINFO));
-        int num = 2;
-        IntPtr intPtr = MonitorFromWindow(hwnd, num);
+        MINMAXINFO minmaxinfo = (MINMAXINFO)Marshal.PtrToStructure(lParam, typeof(MINMAXINFO));
+        const int MONITOR_DEFAULTTONEAREST = 2;
+        IntPtr monitor = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
         
-        if (intPtr != IntPtr.Zero)
+        if (monitor != IntPtr.Zero)
         {
-            LauncherWindow.MONITORINFO monitorinfo = new LauncherWindow.MONITORINFO();
-            LauncherWindow.GetMonitorInfo(intPtr, monitorinfo);
-            LauncherWindow.RECT rcWork = monitorinfo.rcWork;
-            LauncherWindow.RECT rcMonitor = monitorinfo.rcMonitor;
+            MONITORINFO monitorinfo = new MONITORINFO();
+            GetMonitorInfo(monitor, monitorinfo);
+            RECT rcWork = monitorinfo.rcWork;
+            RECT rcMonitor = monitorinfo.rcMonitor;
             minmaxinfo.ptMaxPosition.x = Math.Abs(rcWork.left - rcMonitor.left);
             minmaxinfo.ptMaxPosition.y = Math.Abs(rcWork.top - rcMonitor.top);
             minmaxinfo.ptMaxSize.x = Math.Abs(rcWork.right - rcWork.left);
@@ -267,7 +267,7 @@ public partial class LauncherWindow : Window
         }
     }
     [DllImport("user32")]
-    internal static extern bool GetMonitorInfo(IntPtr hMonitor, LauncherWindow.MONITORINFO lpmi);
+    internal static extern bool GetMonitorInfo(IntPtr hMonitor, MONITORINFO lpmi);
     public struct POINT
     {
         public int x;
@@ -613,11 +613,11 @@ public partial class LauncherWindow : Window
             string text = s.Format();
             try
             {
-                string folder = AppDataPath;
-                if (folder != null)
+                string path = AppDataPath;
+                if (path != null)
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(folder));
-                    File.WriteAllText(folder, text);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    File.WriteAllText(path, text);
                     // The fallback copy is dropped only after the main copy was written.
                     try
                     {
@@ -658,7 +658,7 @@ public partial class LauncherWindow : Window
             SelfUpdateState s = Load();
             int count = s.RecordFailure(target, DateTime.UtcNow);
             Save(s);
-            if (count >= 2)
+            if (count >= SelfUpdateState.MaxFailures)
             {
                 LogInfo($"Launcher self-update to {target} failed {count} times: not retrying for {SelfUpdateState.RetryAfter.TotalHours:0} h");
             }
@@ -1078,7 +1078,7 @@ public partial class LauncherWindow : Window
     {
         try
         {
-            string filePath = FORCE_DELETE_CHECK_URL;
+            string filePath = FORCE_DELETE_CHECK_PATH;
             if (File.Exists(filePath))
             {
                 string jsonString = await Task.Run(() => File.ReadAllText(filePath));
@@ -1111,7 +1111,7 @@ public partial class LauncherWindow : Window
             
             await Task.Run(() => 
             {
-                File.WriteAllText(FORCE_DELETE_CHECK_URL, jsonData);
+                File.WriteAllText(FORCE_DELETE_CHECK_PATH, jsonData);
             });
         }
         catch (Exception) { }
