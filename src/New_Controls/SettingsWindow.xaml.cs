@@ -19,7 +19,7 @@ namespace Drasavex.New_Controls
         /// Set only on Save when a thread count is selected; the caller should read it only after
         /// DialogResult is true.
         /// </summary>
-        public int SelectedThreads { get; private set; } // ✅ Saving selection
+        public int SelectedThreads { get; private set; }
         public double SelectedUiScale { get; private set; }
         public bool SelectedSpeedAverage { get; private set; }
 
@@ -30,7 +30,7 @@ namespace Drasavex.New_Controls
         private readonly List<double> _scaleValues = new List<double>();
 
         // Selection when the window opened, to pick out what the player actually changed.
-        private bool _languageAvailable;
+        private bool _gameInstalled;
         /// <summary>
         /// -1 means nothing was preselected, so any real selection counts as a change on Save.
         /// </summary>
@@ -88,9 +88,9 @@ namespace Drasavex.New_Controls
                 LanguageComboBox.Items.Add(choice);
             // The game executable next to the launcher marks a downloaded game; language, renderer
             // and display all hinge on this flag.
-            _languageAvailable = System.IO.File.Exists(
-                System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GrandFantasia.exe"));
-            if (_languageAvailable)
+            _gameInstalled = System.IO.File.Exists(
+                System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Downloader.GAME_EXE_NAME));
+            if (_gameInstalled)
             {
                 _initialLanguage = Classes.GameLanguage.CurrentIndex();
                 LanguageComboBox.SelectedIndex = _initialLanguage;
@@ -115,7 +115,7 @@ namespace Drasavex.New_Controls
             // Read even when the game is missing, so SelectedRenderer always carries the stored
             // value.
             SelectedRenderer = Classes.GameRenderer.Stored();
-            if (!_languageAvailable)
+            if (!_gameInstalled)
             {
                 RendererComboBox.IsEnabled = false;
                 RendererHint.Text = "Available once the game is downloaded.";
@@ -144,7 +144,7 @@ namespace Drasavex.New_Controls
             DisplayModeComboBox.Items.Add("Window");
             DisplayModeComboBox.Items.Add("Full screen");
 
-            if (!_languageAvailable)
+            if (!_gameInstalled)
             {
                 // Disabled with no selection, so SaveDisplay returns early because _display stays
                 // null.
@@ -221,7 +221,7 @@ namespace Drasavex.New_Controls
         private void Save_Click(object sender, RoutedEventArgs e)
         {
             // Game language.
-            if (_languageAvailable && LanguageComboBox.SelectedIndex >= 0 &&
+            if (_gameInstalled && LanguageComboBox.SelectedIndex >= 0 &&
                 LanguageComboBox.SelectedIndex != _initialLanguage &&
                 !Classes.GameLanguage.Save(Classes.GameLanguage.Choices[LanguageComboBox.SelectedIndex]))
                 MessageBox.Show(
@@ -230,7 +230,7 @@ namespace Drasavex.New_Controls
             // Game resolution / fullscreen.
             SaveDisplay();
             // Graphics engine; applied right away, not at next start.
-            if (_languageAvailable && RendererComboBox.SelectedIndex >= 0 &&
+            if (_gameInstalled && RendererComboBox.SelectedIndex >= 0 &&
                 RendererComboBox.SelectedIndex != _initialRenderer)
             {
                 // Choices is indexed in the order the combo was filled in InitRenderer.

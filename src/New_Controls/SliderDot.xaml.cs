@@ -10,12 +10,12 @@ namespace Drasavex.New_Controls
     public partial class SliderDot : Button
     {
         private LauncherWindow launcherWindow = null;
-        private Article aArticle = null;
+        private Article article = null;
 
         public SliderDot(LauncherWindow _launcherWindow, Article _article)
         {
             InitializeComponent();
-            aArticle = _article;
+            article = _article;
             launcherWindow = _launcherWindow;
         }
 
