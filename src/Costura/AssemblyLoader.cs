@@ -31,9 +31,7 @@ namespace Costura
 
         private static Assembly ReadExistingAssembly(AssemblyName name)
         {
-            AppDomain currentDomain = AppDomain.CurrentDomain;
-            Assembly[] assemblies = currentDomain.GetAssemblies();
-            foreach (Assembly assembly in assemblies)
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 AssemblyName assemblyName = assembly.GetName();
                 if (string.Equals(assemblyName.Name, name.Name, StringComparison.InvariantCultureIgnoreCase) && string.Equals(CultureToString(assemblyName.CultureInfo), CultureToString(name.CultureInfo), StringComparison.InvariantCultureIgnoreCase))
@@ -46,11 +44,11 @@ namespace Costura
 
         private static void CopyTo(Stream source, Stream destination)
         {
-            byte[] array = new byte[81920];
-            int num;
-            while ((num = source.Read(array, 0, array.Length)) != 0)
+            byte[] buffer = new byte[81920];
+            int read;
+            while ((read = source.Read(buffer, 0, buffer.Length)) != 0)
             {
-                destination.Write(array, 0, num);
+                destination.Write(buffer, 0, read);
             }
         }
 
@@ -85,36 +83,36 @@ namespace Costura
 
         private static byte[] ReadStream(Stream stream)
         {
-            byte[] array = new byte[stream.Length];
-            stream.Read(array, 0, array.Length);
-            return array;
+            byte[] bytes = new byte[stream.Length];
+            stream.Read(bytes, 0, bytes.Length);
+            return bytes;
         }
 
         private static Assembly ReadFromEmbeddedResources(Dictionary<string, string> assemblyNames, Dictionary<string, string> symbolNames, AssemblyName requestedAssemblyName)
         {
-            string text = requestedAssemblyName.Name.ToLowerInvariant();
+            string name = requestedAssemblyName.Name.ToLowerInvariant();
             if (requestedAssemblyName.CultureInfo != null && !string.IsNullOrEmpty(requestedAssemblyName.CultureInfo.Name))
             {
-                text = requestedAssemblyName.CultureInfo.Name + "." + text;
+                name = requestedAssemblyName.CultureInfo.Name + "." + name;
             }
-            byte[] array;
-            using (Stream stream = LoadStream(assemblyNames, text))
+            byte[] rawAssembly;
+            using (Stream stream = LoadStream(assemblyNames, name))
             {
                 if (stream == null)
                 {
                     return null;
                 }
-                array = ReadStream(stream);
+                rawAssembly = ReadStream(stream);
             }
-            using (Stream stream2 = LoadStream(symbolNames, text))
+            using (Stream symbolStream = LoadStream(symbolNames, name))
             {
-                if (stream2 != null)
+                if (symbolStream != null)
                 {
-                    byte[] rawSymbols = ReadStream(stream2);
-                    return Assembly.Load(array, rawSymbols);
+                    byte[] rawSymbols = ReadStream(symbolStream);
+                    return Assembly.Load(rawAssembly, rawSymbols);
                 }
             }
-            return Assembly.Load(array);
+            return Assembly.Load(rawAssembly);
         }
 
         public static Assembly ResolveAssembly(object sender, ResolveEventArgs e)
@@ -157,13 +155,11 @@ namespace Costura
 
         public static void Attach()
         {
-            bool flag = Interlocked.Exchange(ref isAttached, 1) == 1;
-            if (flag)
+            if (Interlocked.Exchange(ref isAttached, 1) == 1)
             {
                 return;
             }
-            AppDomain currentDomain = AppDomain.CurrentDomain;
-            currentDomain.AssemblyResolve += ResolveAssembly;
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveAssembly;
         }
     }
 }
