@@ -25,7 +25,7 @@ namespace Drasavex.Classes {
         /// Records the stamp (size + write time) of the installed file on an Entry, so the entry can
         /// be tied to the file it describes.
         /// </summary>
-        private static void Stamp(DownloadManifest.Entry entry, string filePath) {
+        private static void Stamp(Entry entry, string filePath) {
             try {
                 var st = new FileInfo(InstalledPath(filePath));
                 // A missing installed file leaves the stamp at its previous values, or at 0 on a
@@ -40,7 +40,7 @@ namespace Drasavex.Classes {
         /// True when `entry` was recorded for a file whose size and write time are still what is on
         /// disk - legacy entries (`LocalSize=0`) never match.
         /// </summary>
-        public static bool StampMatches(DownloadManifest.Entry entry, string filePath) {
+        public static bool StampMatches(Entry entry, string filePath) {
             // A null entry or one with no stamp never matches, so callers must recompute the local
             // hash.
             if (entry == null || entry.LocalSize <= 0) return false;
@@ -100,13 +100,13 @@ namespace Drasavex.Classes {
             var meta = db.GetCollection("meta", BsonAutoId.ObjectId);
             // The marker makes the migration one-time across processes as well.
             if (meta.FindById("relative_keys") != null) return; // already done
-            var manifest = db.GetCollection<DownloadManifest.Entry>("manifest", BsonAutoId.ObjectId);
+            var manifest = db.GetCollection<Entry>("manifest", BsonAutoId.ObjectId);
             var baseDir = AppDomain.CurrentDomain.BaseDirectory;
             var abs = manifest.FindAll()
                 .Where(e => e.FilePath != null && e.FilePath.Contains(":\\"))
                 .ToList();
             if (abs.Count > 0) {
-                var merged = new Dictionary<string, DownloadManifest.Entry>(StringComparer.OrdinalIgnoreCase);
+                var merged = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
                 // The sort puts entries under the current game folder first, so they win when
                 // several paths collapse to the same key.
                 foreach (var e in abs.OrderBy(e => !e.FilePath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase) ? 1 : 0)) {
@@ -117,7 +117,7 @@ namespace Drasavex.Classes {
                     var tail = e.FilePath.Substring(i + 2).Replace("\\", "/").TrimStart('/');
                     if (tail.Length == 0) continue;
                     if (merged.ContainsKey(tail)) continue;
-                    merged[tail] = new DownloadManifest.Entry {
+                    merged[tail] = new Entry {
                         FilePath = tail, FileSize = e.FileSize, ModifiedTime = e.ModifiedTime,
                         Hash = e.Hash, LocalHash = e.LocalHash,
                     };
@@ -155,11 +155,11 @@ namespace Drasavex.Classes {
             var col = db.GetCollection<Entry>("manifest", BsonAutoId.ObjectId);
             // Upsert replaces the whole entry, so a previous stamp is dropped unless a local hash
             // is given again.
-            var anchor = new Entry { FilePath = Key(filePath), FileSize = fileSize, ModifiedTime = modifiedTime, Hash = hash, LocalHash = localHash };
+            var entry = new Entry { FilePath = Key(filePath), FileSize = fileSize, ModifiedTime = modifiedTime, Hash = hash, LocalHash = localHash };
             // A stamp is taken only together with a local hash, because the stamp exists to tie
             // that hash to the file on disk.
-            if (!string.IsNullOrEmpty(localHash)) Stamp(anchor, filePath);
-            col.Upsert(anchor);
+            if (!string.IsNullOrEmpty(localHash)) Stamp(entry, filePath);
+            col.Upsert(entry);
         }
 
         /// <summary>
