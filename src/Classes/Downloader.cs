@@ -855,9 +855,9 @@ namespace Drasavex.Classes
                             if (remoteLookup.TryGetValue(remoteRelative, out listIndex))
                             {
                                 string serverHash = DownloadData.HashList[listIndex].Value;
-                                string entryTag = (string)fileJToken[1];
+                                string memberHash = (string)fileJToken[1];
 
-                                if (string.Equals(entryTag, serverHash, StringComparison.OrdinalIgnoreCase))
+                                if (string.Equals(memberHash, serverHash, StringComparison.OrdinalIgnoreCase))
                                 {
                                     plan.Members.Add(new KeyValuePair<int, string>(listIndex, (string)fileJToken[0]));
                                     plan.NeededBytes += (long)fileJToken[2];
